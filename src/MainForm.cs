@@ -223,6 +223,7 @@ namespace VelveRel
         private void Log(string s)
         {
             if (_silent) { SLog(s); return; }
+            if (InvokeRequired) { try { BeginInvoke(new SetTextD(Log), s); } catch { } return; }
             try
             {
                 _log.AppendText(s + "\r\n");

@@ -149,7 +149,7 @@ namespace VelveRel
             // This runs last so a failed or partial file cleanup still leaves the "Apps and
             // Features" entry to retry from. The false argument makes a missing key a no-op rather
             // than an error.
-            try { Registry.LocalMachine.DeleteSubKeyTree(@"SOFTWARE\Microsoft\Windows\CurrentVersion\Uninstall\CalrabexLingshu", false); sb.Append("登记已清除。"); }
+            try { Registry.LocalMachine.DeleteSubKeyTree(MainForm.REG_KEY, false); sb.Append("登记已清除。"); }
             catch (Exception e) { sb.Append("登记没清掉：" + e.Message); }
             return sb.ToString();
         }
