@@ -69,6 +69,15 @@ namespace VelveRel.Tests
             return Wait(Start("mono", "\"" + exe + "\" /s \"/dir=" + dir + "\""), 120);
         }
 
+        /// <summary>Runs a test with a fresh temp folder and its install path (tmp/Pritario) on a machine cleared before and after.</summary>
+        internal static void OnCleanMachine(Action<string, string> test)
+        {
+            ClearMachine();
+            string tmp = TempDir();
+            try { test(tmp, Path.Combine(tmp, "Pritario")); }
+            finally { ClearMachine(); Directory.Delete(tmp, true); }
+        }
+
         /// <summary>Removes what an install leaves outside its folder.</summary>
         internal static void ClearMachine()
         {

@@ -11,9 +11,7 @@ namespace VelveRel.Tests
         [Fact]
         public void SilentInstall_PutsThePayloadInPlaceAndRegistersIt()
         {
-            Packed.ClearMachine();
-            string dir = Path.Combine(Packed.TempDir(), "Pritario");
-            try
+            Packed.OnCleanMachine((tmp, dir) =>
             {
                 Assert.Equal(0, Packed.Silent(Packed.Sample, dir));
 
@@ -34,17 +32,13 @@ namespace VelveRel.Tests
                 string action = XDocument.Load(Path.Combine(Packed.TaskDir, "PritarioUpgrader.xml")).Descendants(t + "Command").Single().Value;
                 Assert.Equal(Path.Combine(Packed.DataDir, "_upgrader-run.cmd"), action);
                 Assert.True(File.Exists(action));
-            }
-            finally { Packed.ClearMachine(); Directory.Delete(Path.GetDirectoryName(dir), true); }
+            });
         }
 
         [Fact]
         public void SilentInstall_FailsWithoutPayloadAndRollsBackAFailedUpgrade()
         {
-            Packed.ClearMachine();
-            string tmp = Packed.TempDir();
-            string dir = Path.Combine(tmp, "Pritario");
-            try
+            Packed.OnCleanMachine((tmp, dir) =>
             {
                 // The plain build carries no payload: exit 1, nothing written.
                 Assert.Equal(1, Packed.Silent(typeof(MainForm).Assembly.Location, dir));
@@ -72,8 +66,7 @@ namespace VelveRel.Tests
                 Assert.Equal(0, Packed.Silent(Packed.Sample, dir));
                 Assert.False(File.Exists(oldNode));
                 Assert.Empty(Directory.GetDirectories(dir, "*.old-*", SearchOption.AllDirectories));
-            }
-            finally { Packed.ClearMachine(); Directory.Delete(tmp, true); }
+            });
         }
     }
 }

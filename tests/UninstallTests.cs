@@ -9,10 +9,7 @@ namespace VelveRel.Tests
         [Fact]
         public void Uninstall_RemovesTheFolderTheIdentityAndTheEntry()
         {
-            Packed.ClearMachine();
-            string tmp = Packed.TempDir();
-            string dir = Path.Combine(tmp, "Pritario");
-            try
+            Packed.OnCleanMachine((tmp, dir) =>
             {
                 Assert.Equal(0, Packed.Silent(Packed.Sample, dir));
 
@@ -21,17 +18,13 @@ namespace VelveRel.Tests
                 Assert.False(Directory.Exists(dir));
                 Assert.False(Directory.Exists(Packed.DataDir));
                 using (RegistryKey k = Registry.LocalMachine.OpenSubKey(MainForm.REG_KEY)) Assert.Null(k);
-            }
-            finally { Packed.ClearMachine(); Directory.Delete(tmp, true); }
+            });
         }
 
         [Fact]
         public void Uninstall_KeepsTheIdentityWhenAskedAndTakesOnlyARealInstall()
         {
-            Packed.ClearMachine();
-            string tmp = Packed.TempDir();
-            string dir = Path.Combine(tmp, "Pritario");
-            try
+            Packed.OnCleanMachine((tmp, dir) =>
             {
                 Assert.Equal(0, Packed.Silent(Packed.Sample, dir));
 
@@ -42,8 +35,7 @@ namespace VelveRel.Tests
                 Uninstaller.Run(dir, false, s => { });
                 Assert.False(Directory.Exists(dir));
                 Assert.True(Directory.Exists(Packed.DataDir));
-            }
-            finally { Packed.ClearMachine(); Directory.Delete(tmp, true); }
+            });
         }
     }
 }
