@@ -3,7 +3,7 @@
 
 Usage: python3 pack.py [PAYLOAD_DIR] [OUT_EXE]   (defaults: stubs/payload, out/Setup.exe)
 The sample payload's node/node.exe is built from stubs/node.cs (mcs from mono-devel)."""
-import os, struct, subprocess, sys, zipfile
+import io, os, struct, subprocess, sys, zipfile
 
 root = os.path.dirname(os.path.abspath(__file__))
 payload = os.path.abspath(sys.argv[1] if len(sys.argv) > 1 else os.path.join(root, "stubs", "payload"))
@@ -16,20 +16,17 @@ if payload == os.path.join(root, "stubs", "payload"):
     subprocess.run(["mcs", "-nologo", "-out:" + os.path.join(payload, "node", "node.exe"),
                     os.path.join(root, "stubs", "node.cs")], check=True)
 
-os.makedirs(os.path.dirname(out), exist_ok=True)
-zip_path = out + ".zip"
-with zipfile.ZipFile(zip_path, "w", zipfile.ZIP_DEFLATED) as z:
+buf = io.BytesIO()
+with zipfile.ZipFile(buf, "w", zipfile.ZIP_DEFLATED) as z:
     for folder, dirs, files in os.walk(payload):
         dirs.sort()
         for name in sorted(files):
             full = os.path.join(folder, name)
             z.write(full, os.path.relpath(full, payload).replace(os.sep, "/"))
-with open(out, "wb") as o:
-    with open(exe, "rb") as f:
-        o.write(f.read())
-    with open(zip_path, "rb") as f:
-        data = f.read()
+data = buf.getvalue()
+os.makedirs(os.path.dirname(out), exist_ok=True)
+with open(out, "wb") as o, open(exe, "rb") as f:
+    o.write(f.read())
     o.write(data)
     o.write(struct.pack("<q", len(data)))
-os.remove(zip_path)
 print(out)
