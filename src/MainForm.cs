@@ -794,6 +794,11 @@ namespace VelveRel
                 Log("卸载信息：" + WriteUninstallEntry(_target));
                 Log("老桌面修复图标：" + RemoveLegacyRepairShortcut());
 
+                // ★ 安装目录收紧：计划任务以 SYSTEM 跑这里的 upgrader.ps1，普通用户不能改它。去掉继承（盘根下的新目录
+                //   会继承「普通用户可修改」）；SYSTEM、管理员完全控制，普通用户只读执行。收不紧就不注册升级器。
+                int lockRc = RunHidden("icacls", "\"" + _target.TrimEnd('\\', '/') + "\" /inheritance:r /grant:r \"*S-1-5-18:(OI)(CI)F\" \"*S-1-5-32-544:(OI)(CI)F\" \"*S-1-5-32-545:(OI)(CI)RX\"", 30000);
+                Log("安装目录授权（普通用户只读执行）：" + (lockRc == 0 ? "成功" : "退出码 " + lockRc));
+
                 // ★ 工作区授权：已认证用户（*S-1-5-11）完全控制。失败不影响安装继续。
                 try
                 {
@@ -805,7 +810,7 @@ namespace VelveRel
                 catch (Exception ex) { Log("  [跳过] 工作区授权（" + ex.Message + "）"); }
 
                 // ★ 自动升级器：计划任务 PritarioUpgrader（SYSTEM，登录后 5 分钟 + 每 2 小时）。
-                try { Log("自动升级器：" + RegisterUpgraderTask(_target)); }
+                try { Log("自动升级器：" + (lockRc == 0 ? RegisterUpgraderTask(_target) : "跳过（安装目录没收紧，普通用户能改 upgrader.ps1）")); }
                 catch (Exception ex) { Log("  [跳过] 注册升级器（" + ex.Message + "）"); }
 
                 // 6) 交给启动器（静默模式不起）
@@ -841,6 +846,7 @@ namespace VelveRel
         private int CountAlive(string target)
         {
             int n = 0;
+            target = target.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;   // 带分隔符比，免得误中同名前缀的兄弟目录
             try
             {
                 foreach (Process p in Process.GetProcessesByName("node"))
@@ -873,6 +879,7 @@ namespace VelveRel
         private int StopOld(string target)
         {
             int killed = 0;
+            target = target.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;   // 带分隔符比，免得误中同名前缀的兄弟目录
             try
             {
                 Process[] nodes = Process.GetProcessesByName("node");
@@ -970,10 +977,12 @@ namespace VelveRel
                 psi.FileName = exe; psi.Arguments = args;
                 psi.UseShellExecute = false; psi.CreateNoWindow = true;
                 psi.WindowStyle = ProcessWindowStyle.Hidden;
-                Process p = Process.Start(psi);
-                if (p == null) return -1;
-                if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } return -2; }
-                return p.ExitCode;
+                using (Process p = Process.Start(psi))
+                {
+                    if (p == null) return -1;
+                    if (!p.WaitForExit(timeoutMs)) { try { p.Kill(); } catch { } return -2; }
+                    return p.ExitCode;
+                }
             }
             catch { return -3; }
         }

@@ -158,6 +158,7 @@ namespace VelveRel
         static int StopAll(string dir)
         {
             int n = 0;
+            dir = dir.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;   // With the separator, a sibling folder sharing the prefix is not matched.
             try
             {
                 // Only script hosts whose command line mentions the install path are killed, so

@@ -69,6 +69,13 @@ namespace VelveRel.Tests
             return Wait(Start("mono", "\"" + exe + "\" /s \"/dir=" + dir + "\""), 120);
         }
 
+        /// <summary>The octal permission bits of a file or folder, as stat prints them.</summary>
+        internal static string Mode(string path)
+        {
+            var psi = new ProcessStartInfo("stat", "-c %a \"" + path + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process p = Process.Start(psi)) return p.StandardOutput.ReadToEnd().Trim();
+        }
+
         /// <summary>Runs a test with a fresh temp folder and its install path (tmp/Pritario) on a machine cleared before and after.</summary>
         internal static void OnCleanMachine(Action<string, string> test)
         {

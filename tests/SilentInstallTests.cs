@@ -13,8 +13,14 @@ namespace VelveRel.Tests
         {
             Packed.OnCleanMachine((tmp, dir) =>
             {
+                // Like a new folder at a drive root, the target starts out writable by every user.
+                Directory.CreateDirectory(dir);
+                Assert.Equal(0, Packed.Wait(Packed.Start("chmod", "777 \"" + dir + "\""), 10));
                 Assert.Equal(0, Packed.Silent(Packed.Sample, dir));
 
+                // The SYSTEM task runs upgrader.ps1 from here: users may no longer replace it, workspace aside.
+                Assert.Equal("755", Packed.Mode(dir));
+                Assert.Equal("777", Packed.Mode(Path.Combine(dir, "workspace")));
                 foreach (string f in new[] { "VERSION.txt", "upgrader.ps1", MainForm.LAUNCHER, MainForm.UNINST_EXE,
                                              Path.Combine("node", "node.exe"), Path.Combine("app", "node_modules", "sample", "index.js") })
                     Assert.True(File.Exists(Path.Combine(dir, f)), f);
