@@ -69,11 +69,16 @@ namespace VelveRel.Tests
             return Wait(Start("mono", "\"" + exe + "\" /s \"/dir=" + dir + "\""), 120);
         }
 
-        /// <summary>The octal permission bits of a file or folder, as stat prints them.</summary>
-        internal static string Mode(string path)
+        /// <summary>What a program prints on standard output, once it has ended.</summary>
+        internal static string Output(string exe, string args)
         {
-            var psi = new ProcessStartInfo("stat", "-c %a \"" + path + "\"") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process p = Process.Start(psi)) return p.StandardOutput.ReadToEnd().Trim();
+            var psi = new ProcessStartInfo(exe, args) { UseShellExecute = false, RedirectStandardOutput = true };
+            using (Process p = Process.Start(psi))
+            {
+                string o = p.StandardOutput.ReadToEnd();
+                p.WaitForExit();
+                return o;
+            }
         }
 
         /// <summary>Runs a test with a fresh temp folder and its install path (tmp/Pritario) on a machine cleared before and after.</summary>

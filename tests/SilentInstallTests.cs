@@ -19,8 +19,8 @@ namespace VelveRel.Tests
                 Assert.Equal(0, Packed.Silent(Packed.Sample, dir));
 
                 // The SYSTEM task runs upgrader.ps1 from here: users may no longer replace it, workspace aside.
-                Assert.Equal("755", Packed.Mode(dir));
-                Assert.Equal("777", Packed.Mode(Path.Combine(dir, "workspace")));
+                Assert.Equal("755", Packed.Output("stat", "-c %a \"" + dir + "\"").Trim());
+                Assert.Equal("777", Packed.Output("stat", "-c %a \"" + Path.Combine(dir, "workspace") + "\"").Trim());
                 foreach (string f in new[] { "VERSION.txt", "upgrader.ps1", MainForm.LAUNCHER, MainForm.UNINST_EXE,
                                              Path.Combine("node", "node.exe"), Path.Combine("app", "node_modules", "sample", "index.js") })
                     Assert.True(File.Exists(Path.Combine(dir, f)), f);

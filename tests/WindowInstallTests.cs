@@ -13,13 +13,7 @@ namespace VelveRel.Tests
     {
         static string Xdo(string args)
         {
-            var psi = new ProcessStartInfo("bash", "-c '" + args + "'") { UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process p = Process.Start(psi))
-            {
-                string o = p.StandardOutput.ReadToEnd();
-                p.WaitForExit();
-                return o;
-            }
+            return Packed.Output("bash", "-c '" + args + "'");
         }
 
         /// <summary>The id of the visible window with this title, waiting up to the given seconds.</summary>
