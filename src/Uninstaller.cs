@@ -12,7 +12,7 @@ using Microsoft.Win32;
 namespace VelveRel
 {
     // 卸载确认窗：列出要删的内容，可选是否一并删除本机绑定身份。
-    internal sealed class UniForm : Form
+    internal sealed class UninstallForm : Form
     {
         CheckBox _chk;
         /// <summary>
@@ -20,7 +20,7 @@ namespace VelveRel
         /// </summary>
         public bool DelIdentity = true;
         public bool Confirmed = false;
-        public UniForm(string dir)
+        public UninstallForm(string dir)
         {
             string fam = "Microsoft YaHei";
             Text = "卸载利尔灵枢";
@@ -349,7 +349,7 @@ namespace VelveRel
                                 "没找到", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 return;
             }
-            UniForm uf = new UniForm(dir);
+            UninstallForm uf = new UninstallForm(dir);
             uf.ShowDialog();
             if (!uf.Confirmed) return;
             RunUninstallWorker(dir, uf.DelIdentity);
