@@ -77,11 +77,11 @@ namespace VelveRel
         internal static string DetectExisting()
         {
             // ① Startup 里的 Pritario-Bridge.vbs 写着安装根：<安装根>\start-pritario.vbs
-            string[] sd = new string[] {
+            string[] bridgeScripts = new string[] {
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup), "Pritario-Bridge.vbs"),
                 Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.Startup), "Pritario-Bridge.vbs")
             };
-            foreach (string vbs in sd)
+            foreach (string vbs in bridgeScripts)
             {
                 try
                 {
@@ -362,10 +362,10 @@ namespace VelveRel
 
         private static void MakeLnk(string lnk, string target, string args, string workDir, string icon, string desc)
         {
-            Type sht = Type.GetTypeFromProgID("WScript.Shell");
-            if (sht == null) throw new Exception("WScript.Shell 不可用");
-            object shell = Activator.CreateInstance(sht);
-            object o = sht.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell,
+            Type shellType = Type.GetTypeFromProgID("WScript.Shell");
+            if (shellType == null) throw new Exception("WScript.Shell 不可用");
+            object shell = Activator.CreateInstance(shellType);
+            object o = shellType.InvokeMember("CreateShortcut", BindingFlags.InvokeMethod, null, shell,
                                         new object[] { lnk });
             if (o == null) throw new Exception("CreateShortcut 返回空");
             Type t = o.GetType();
@@ -580,7 +580,7 @@ namespace VelveRel
                         if (Directory.Exists(nn)) { Directory.Delete(nn, true); SLog("清理备份 node.old"); }
                     }
                 }
-                catch (Exception ex2) { SLog("[warn] 清理备份失败（无害）：" + ex2.Message); }
+                catch (Exception ex) { SLog("[warn] 清理备份失败（无害）：" + ex.Message); }
             }
             SLog("===== silent upgrade end  exit=" + _silentCode + " =====");
             SLog("log file = " + _silentLogPath);
@@ -704,15 +704,15 @@ namespace VelveRel
                 // 4) 解压
                 UiSetStat("正在解压（第一次会比较久，请耐心等）...");
                 if (!Directory.Exists(_target)) Directory.CreateDirectory(_target);
-                int total2 = 0, done = 0;
+                int total = 0, done = 0;
                 int skipped = 0;
                 List<string> skipNames = new List<string>();
                 using (FileStream fs = new FileStream(self, FileMode.Open, FileAccess.Read, FileShare.Read))
                 using (SliceStream ss = new SliceStream(fs, payloadOffset, payloadLen))
                 using (ZipArchive zip = new ZipArchive(ss, ZipArchiveMode.Read))
                 {
-                    total2 = zip.Entries.Count;
-                    Log("共 " + total2 + " 个文件，开始解压...");
+                    total = zip.Entries.Count;
+                    Log("共 " + total + " 个文件，开始解压...");
                     foreach (ZipArchiveEntry e in zip.Entries)
                     {
                         string rel = e.FullName.Replace('/', Path.DirectorySeparatorChar);
@@ -739,12 +739,12 @@ namespace VelveRel
                             if (!ok) skipNames.Add(rel);
                             if (!ok) { Log("  [跳过] " + rel + "  (" + ((lastErr == null) ? "unknown" : lastErr.Message) + ")"); }
                             done++;
-                            if ((done % 200 == 0) || done == total2)
+                            if ((done % 200 == 0) || done == total)
                             {
-                                int v = (int)((done * 1000L) / (total2 == 0 ? 1 : total2));
+                                int v = (int)((done * 1000L) / (total == 0 ? 1 : total));
                                 if (v > 1000) v = 1000;
                                 UiSetBar(v);
-                                UiSetStat("正在解压 " + done + " / " + total2 + "（" + (v / 10) + "%）");
+                                UiSetStat("正在解压 " + done + " / " + total + "（" + (v / 10) + "%）");
                             }
                         }
                     }
@@ -781,8 +781,8 @@ namespace VelveRel
                         "多半是 node.exe 被占用没替换掉。请重启电脑后再装一次。");
                     return;
                 }
-                string launcher2 = Path.Combine(_target, LAUNCHER);
-                if (!File.Exists(launcher2))
+                string launcher = Path.Combine(_target, LAUNCHER);
+                if (!File.Exists(launcher))
                 {
                     UiFail("解压完了，但没找到「" + LAUNCHER + "」。\n请把上面的日志截图发给客服。");
                     return;
@@ -821,7 +821,7 @@ namespace VelveRel
                 if (_silent) SLog("静默模式：不启界面/桥（交给桥预置的重启任务；避免以管理员身份跑 node）");
                 else
                 {
-                    try { Process.Start(new ProcessStartInfo { FileName = launcher2, WorkingDirectory = _target, UseShellExecute = true }); }
+                    try { Process.Start(new ProcessStartInfo { FileName = launcher, WorkingDirectory = _target, UseShellExecute = true }); }
                     catch (Exception ex) { Log("[warn] 拉起启动器失败（不影响安装结果，可手动双击图标）：" + ex.Message); }
                 }
 
@@ -1016,7 +1016,7 @@ namespace VelveRel
             string xml = Path.Combine(logPath, "upgrader-task.xml");
 
             // XML 转义（&、<、>、"）
-            Func<string, string> x = delegate(string s) {
+            Func<string, string> xmlEscape = delegate(string s) {
                 return s.Replace("&", "&amp;").Replace("<", "&lt;").Replace(">", "&gt;").Replace("\"", "&quot;");
             };
 
@@ -1041,7 +1041,7 @@ namespace VelveRel
             sb.AppendLine("    <ExecutionTimeLimit>PT30M</ExecutionTimeLimit>");
             sb.AppendLine("    <Enabled>true</Enabled>");
             sb.AppendLine("  </Settings>");
-            sb.AppendLine("  <Actions Context=\"Author\"><Exec><Command>" + x(runBat) + "</Command></Exec></Actions>");
+            sb.AppendLine("  <Actions Context=\"Author\"><Exec><Command>" + xmlEscape(runBat) + "</Command></Exec></Actions>");
             sb.AppendLine("</Task>");
             File.WriteAllText(xml, sb.ToString(), new UnicodeEncoding(false, true));   // BOM + UTF-16
             Log("  task xml: " + xml);

@@ -205,14 +205,14 @@ namespace VelveRel
                                Environment.GetFolderPath(Environment.SpecialFolder.CommonDesktopDirectory) };
             string[] progs = { Environment.GetFolderPath(Environment.SpecialFolder.Programs),
                                Environment.GetFolderPath(Environment.SpecialFolder.CommonPrograms) };
-            string[] sups  = { Environment.GetFolderPath(Environment.SpecialFolder.Startup),
-                               Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup) };
+            string[] startups = { Environment.GetFolderPath(Environment.SpecialFolder.Startup),
+                                  Environment.GetFolderPath(Environment.SpecialFolder.CommonStartup) };
             string[] names = { "利尔灵枢.lnk", "dalnolor.lnk", "修复利尔灵枢.lnk" };
             n += KillFiles(roots, names);
             n += KillFiles(progs, names);
             // The Startup folders also hold the bridge script, which the desktop and menu folders
             // do not.
-            n += KillFiles(sups, new string[] { "Pritario-Bridge.vbs", "利尔灵枢.lnk", "dalnolor.lnk" });
+            n += KillFiles(startups, new string[] { "Pritario-Bridge.vbs", "利尔灵枢.lnk", "dalnolor.lnk" });
             // 「开始菜单」里的文件夹
             foreach (string pr in progs)
             {
