@@ -105,8 +105,7 @@ namespace VelveRel
                 {
                     try
                     {
-                        object o = mo["ExecutablePath"];
-                        string ep = o as string;
+                        string ep = mo["ExecutablePath"] as string;
                         if (string.IsNullOrEmpty(ep)) continue;
                         FileInfo fi = new FileInfo(ep);             // .../<base>/node/node.exe
                         if (fi.Directory == null || fi.Directory.Parent == null) continue;
@@ -126,8 +125,7 @@ namespace VelveRel
                     {
                         if (!di.IsReady) continue;
                         if (di.DriveType != DriveType.Fixed && di.DriveType != DriveType.Removable) continue;
-                        string[] names = Directory.GetDirectories(di.RootDirectory.FullName, "Pritario*");
-                        foreach (string p in names)
+                        foreach (string p in Directory.GetDirectories(di.RootDirectory.FullName, "Pritario*"))
                         {
                             if (LooksLikeInstall(p)) return p;
                         }
@@ -882,8 +880,7 @@ namespace VelveRel
             target = target.TrimEnd('\\', '/') + Path.DirectorySeparatorChar;   // 带分隔符比，免得误中同名前缀的兄弟目录
             try
             {
-                Process[] nodes = Process.GetProcessesByName("node");
-                foreach (Process p in nodes)
+                foreach (Process p in Process.GetProcessesByName("node"))
                 {
                     try
                     {
@@ -913,10 +910,7 @@ namespace VelveRel
                         if (cl == null) continue;
                         string cmd = cl.ToString();
                         if (cmd.IndexOf(target, StringComparison.OrdinalIgnoreCase) < 0) continue;
-                        object pidObj = mo["ProcessId"];
-                        int pid = Convert.ToInt32(pidObj);
-                        Process p = Process.GetProcessById(pid);
-                        p.Kill();
+                        Process.GetProcessById(Convert.ToInt32(mo["ProcessId"])).Kill();
                         killed++;
                     }
                     catch { }
@@ -929,19 +923,16 @@ namespace VelveRel
         /// <summary>等旧进程完全退出。到点还不退 → 强杀并复核一次。返回最终还活着的个数。</summary>
         private int WaitGone(string target, int timeoutMs)
         {
-            int left = 0;
             int waited = 0;
             while (waited < timeoutMs)
             {
-                left = CountAlive(target);
-                if (left == 0) return 0;
+                if (CountAlive(target) == 0) return 0;
                 Thread.Sleep(250);
                 waited += 250;
             }
             StopOld(target);
             Thread.Sleep(500);
-            left = CountAlive(target);
-            return left;
+            return CountAlive(target);
         }
 
         /// <summary>起个外部小命令拿输出（node --version 这类）。超时就杀。</summary>

@@ -102,7 +102,7 @@ namespace VelveRel
             sb.Append("停进程 ").Append(k).Append(" 个；");
             // This gives killed processes time to release file handles before any deletion starts.
             // Deleting right away would leave more items locked.
-            System.Threading.Thread.Sleep(1500);
+            Thread.Sleep(1500);
 
             log("清快捷方式与开机自启...");
             sb.Append("清入口 ").Append(RemoveLinks()).Append(" 个；");
