@@ -277,7 +277,7 @@ namespace VelveRel
 
         static void ScheduleDeleteOnReboot(string path)
         {
-            // A zero flag combination with a null target means "delete at reboot". This needs
+            // The delay-until-reboot flag with a null target means "delete at reboot". This needs
             // admin rights, and the return value is not checked.
             try { MoveFileEx(path, null, MOVEFILE_DELAY_UNTIL_REBOOT); } catch { }
         }
